@@ -1,0 +1,8 @@
+namespace WsObjSys
+{
+    public class ConnContext
+    {
+        public IWsObjSys ObjSys;
+        public IConn Conn;
+    }
+}
