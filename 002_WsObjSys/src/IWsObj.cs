@@ -31,6 +31,10 @@ namespace WsObjSys
         IConn Conn { get; set; }
     }
 
+    public interface IWsObjServer : IWsObj
+    {
+    }
+
     public interface IWsObjSys: INotifyPropertyChanged
     {
         bool IsConnected { get; }

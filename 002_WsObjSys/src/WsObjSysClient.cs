@@ -160,6 +160,8 @@ namespace WsObjSys
         public void Dispose()
         {
             Conn.ws.Close();
+            StopRetry();
+            StopPing();
         }
     }
 }

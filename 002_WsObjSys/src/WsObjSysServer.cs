@@ -56,6 +56,10 @@ namespace WsObjSys
         private void OnClose(ConnWebSocketBehavior conn)
         {
             ClearWaitReponses(conn);
+            foreach (IWsObj i in Objs)
+            {
+                i.ConnectNotify(conn);
+            }
             conn.ConnectedEvent -= Conn_ConnectedEvent;
             conn.MessageEvent -= Conn_MessageEvent;
             lock (Conns)

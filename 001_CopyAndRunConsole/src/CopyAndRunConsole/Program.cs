@@ -65,10 +65,10 @@ namespace CopyAndRunConsole
                             vs = dirInfo.GetFiles("*.dll");
                             foreach (var f in vs) File.Delete(f.FullName);
                             //删除x64文件夹
-                            var libsPath = destDirName + "\\" + "x64";
+                            var libsPath = Path.Combine(destDirName, "x64");
                             if (System.IO.Directory.Exists(libsPath)) System.IO.Directory.Delete(libsPath, true);
                             //删除x86文件夹
-                            libsPath = destDirName + "\\" + "x86";
+                            libsPath = Path.Combine(destDirName, "x86");
                             if (System.IO.Directory.Exists(libsPath)) System.IO.Directory.Delete(libsPath, true);
                         }
                     }
@@ -87,20 +87,20 @@ namespace CopyAndRunConsole
                         }
                         // x64 and x86 are copied whole, with subfolders, because they were deleted
                         // whole above.
-                        if (Directory.Exists(sourceDirName + "\\x64"))
+                        if (Directory.Exists(Path.Combine(sourceDirName, "x64")))
                         {
                             output.WriteLine("复制到 " + destDirName + "\\x64");
-                            s = CopyExt.Copy(sourceDirName + "\\x64", destDirName + "\\x64");
+                            s = CopyExt.Copy(Path.Combine(sourceDirName, "x64"), Path.Combine(destDirName, "x64"));
                             if (!s)
                             {
                                 error.WriteLine(CopyExt.Error.ToString());
                                 return;
                             }
                         }
-                        if (Directory.Exists(sourceDirName + "\\x86"))
+                        if (Directory.Exists(Path.Combine(sourceDirName, "x86")))
                         {
                             output.WriteLine("复制到 " + destDirName + "\\x86");
-                            s = CopyExt.Copy(sourceDirName + "\\x86", destDirName + "\\x86");
+                            s = CopyExt.Copy(Path.Combine(sourceDirName, "x86"), Path.Combine(destDirName, "x86"));
                             if (!s)
                             {
                                 error.WriteLine(CopyExt.Error.ToString());
