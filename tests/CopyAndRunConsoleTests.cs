@@ -83,10 +83,17 @@ namespace Tests
         {
             Write("dest/old.dll", "old");
             var bad = Write("bad.json", "{\"sourceDirName\": \"src\", \"destDirName\": \"dest\"");
+            var noSource = Write("nosource.json", JsonConvert.SerializeObject(new CopyAndRunConsoleArgs
+            {
+                sourceDirName = Path.Combine(root, "missing"),
+                destDirName = Path.Combine(root, "new"),
+                exe = "main.exe",
+            }));
 
             Assert.Contains("没有输入参数文件路径", Run(""));
             Assert.Contains("参数文件不存在", Run(Path.Combine(root, "missing.json")));
             Assert.Contains("Newtonsoft.Json.JsonSerializationException", Run(bad));
+            Assert.Contains("源文件夹不存在", Run(noSource));
 
             Assert.True(Exists("dest/old.dll"));
         }

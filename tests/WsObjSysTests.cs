@@ -2,6 +2,7 @@ using System;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using Newtonsoft.Json;
 using WebSocketSharp;
 using WsObjSys;
 using WsObjSysExample;
@@ -84,6 +85,26 @@ namespace Tests
 
             Assert.Empty(server.Conns);
             Assert.False(client.IsConnected);
+        }
+
+        /// <summary>
+        /// A peer that answers each package inside the send, before the sender can wait.
+        /// </summary>
+        class AnsweringAtOnce : WsObjSysBase
+        {
+            protected override void SendTo(IConn conn, string msg)
+            {
+                OnMessage(conn, JsonConvert.DeserializeObject<WSJsonPackage>(msg));
+            }
+        }
+
+        [Fact]
+        public void SendForReponseGetsAReplyThatComesBeforeItWaits()
+        {
+            var wait = new AnsweringAtOnce().SendForReponse(null, new WSJsonPackage { ObjName = "Thermostat", Func = "GetValues" }, null);
+
+            Assert.True(wait.Wait(5000));
+            Assert.Equal("GetValues", wait.Result.reponse.Func);
         }
 
         [Fact]

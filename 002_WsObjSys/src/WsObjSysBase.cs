@@ -45,6 +45,14 @@ namespace WsObjSys {
 				Objs.Add(obj);
 			}
 		}
+		/// <summary>
+		/// 加锁复制对象列表，遍历时不受其它线程增删影响
+		/// </summary>
+		protected IWsObj[] ObjsSnapshot() {
+			lock (Objs) {
+				return Objs.ToArray();
+			}
+		}
 		public void ObjRemove(WsObj obj) {
 			lock (Objs) {
 				Objs.Remove(obj);
@@ -71,7 +79,10 @@ namespace WsObjSys {
 					// 找对象 以两个字段为依据 1.对象名称 2.Conn链接。Conn链接可能为空，表示是服务类
 					string objname = reponse.ObjName;
 					string funcname = reponse.Func;
-					List<IWsObj> objs = Objs.FindAll(_obj => _obj.ObjName == objname);
+					List<IWsObj> objs;
+					lock (Objs) {
+						objs = Objs.FindAll(_obj => _obj.ObjName == objname);
+					}
 					if (objs.Count() == 0) return;
 					IWsObj _objfind = null;
 					foreach (IWsObj o in objs) {
@@ -126,13 +137,15 @@ namespace WsObjSys {
 			}
 		}
 		public async Task<WaitReponse> SendForReponse(IConn conn, WSJsonPackage wSJsonPackage, WsObj obj) {
-			SendNoReponse(conn, wSJsonPackage, obj);
-
 			WSJsonPackage request = wSJsonPackage;
+			if (string.IsNullOrEmpty(request.Guid))
+				request.Guid = Guid.NewGuid().ToString();
 			WaitReponse wr = new WaitReponse() { conn = conn, obj = obj, guid = request.Guid, tokenSource = new CancellationTokenSource() };
 			lock (waitReponses) {
 				waitReponses.Add(wr);
 			}
+			// 先登记等待再发送，否则很快的回复会找不到等待者
+			SendNoReponse(conn, wSJsonPackage, obj);
 
 			try {
 				await Task.Delay(-1, wr.tokenSource.Token);

@@ -116,7 +116,7 @@ namespace WsObjSys
         {
             IsConnected = false;
             ClearWaitReponses();
-            foreach(IWsObj i in Objs)
+            foreach(IWsObj i in ObjsSnapshot())
             {
                 i.ConnectNotify(Conn);
             }
@@ -127,7 +127,7 @@ namespace WsObjSys
         private void Ws_OnOpen(object sender, EventArgs e)
         {
             IsConnected = true;
-            foreach (IWsObj i in Objs)
+            foreach (IWsObj i in ObjsSnapshot())
             {
                 i.ConnectNotify(Conn);
             }
@@ -162,6 +162,8 @@ namespace WsObjSys
             Conn.ws.Close();
             StopRetry();
             StopPing();
+            retry_timer.Dispose();
+            ping_timer.Dispose();
         }
     }
 }

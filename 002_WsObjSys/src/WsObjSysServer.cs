@@ -47,7 +47,7 @@ namespace WsObjSys
         private void OnOpen(ConnWebSocketBehavior conn)
         {
             IsConnected = true;
-            foreach (IWsObj i in Objs)
+            foreach (IWsObj i in ObjsSnapshot())
             {
                 i.ConnectNotify(conn);
             }
@@ -56,7 +56,7 @@ namespace WsObjSys
         private void OnClose(ConnWebSocketBehavior conn)
         {
             ClearWaitReponses(conn);
-            foreach (IWsObj i in Objs)
+            foreach (IWsObj i in ObjsSnapshot())
             {
                 i.ConnectNotify(conn);
             }

@@ -43,6 +43,12 @@ namespace CopyAndRunConsole
                         error.WriteLine(e);
                         return;
                     }
+                    // An empty file or a JSON null deserializes to null.
+                    if (copyArgs == null)
+                    {
+                        error.WriteLine("参数文件内容为空");
+                        return;
+                    }
                     output.WriteLine(JsonConvert.SerializeObject(copyArgs,Formatting.Indented));
                     output.WriteLine("等待5秒");
                     // A fixed 5000 ms pause before any file in the target is touched.
@@ -82,7 +88,8 @@ namespace CopyAndRunConsole
                         var s = CopyExt.Copy(sourceDirName, destDirName, new[] { ".exe", ".dll" });
                         if (!s)
                         {
-                            error.WriteLine(CopyExt.Error.ToString());
+                            // A missing source folder returns false without setting CopyExt.Error.
+                            error.WriteLine(CopyExt.Error == null ? "源文件夹不存在" : CopyExt.Error.ToString());
                             return;
                         }
                         // x64 and x86 are copied whole, with subfolders, because they were deleted
