@@ -2,6 +2,7 @@ using System;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using Newtonsoft.Json;
 using WebSocketSharp;
 using WsObjSys;
@@ -99,12 +100,12 @@ namespace Tests
         }
 
         [Fact]
-        public void SendForReponseGetsAReplyThatComesBeforeItWaits()
+        public async Task SendForReponseGetsAReplyThatComesBeforeItWaits()
         {
             var wait = new AnsweringAtOnce().SendForReponse(null, new WSJsonPackage { ObjName = "Thermostat", Func = "GetValues" }, null);
 
-            Assert.True(wait.Wait(5000));
-            Assert.Equal("GetValues", wait.Result.reponse.Func);
+            Assert.Same(wait, await Task.WhenAny(wait, Task.Delay(5000)));
+            Assert.Equal("GetValues", (await wait).reponse.Func);
         }
 
         [Fact]
