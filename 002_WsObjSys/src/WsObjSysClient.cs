@@ -26,7 +26,7 @@ namespace WsObjSys
             retry_timer.Elapsed += Retry_timer_Elapsed;
 
             ping_timer = new Timer();
-            retry_timer.AutoReset = true;
+            ping_timer.AutoReset = true;
             ping_timer.Interval = 10 * 1000;
             ping_timer.Elapsed += Ping_timer_Elapsed;
 
