@@ -17,7 +17,7 @@ namespace WsObjSys
                 {
                     Conns.Add(conn);
                 }
-                conn.ConnectedEvent += Conn_ConnectedEvent; ;
+                conn.ConnectedEvent += Conn_ConnectedEvent;
                 conn.MessageEvent += Conn_MessageEvent;
                 OnOpen(conn);
             });
