@@ -25,8 +25,7 @@ namespace WsObjSys
 
 		protected override void OnMessage(MessageEventArgs e) {
 			if (e.IsText) {
-				string s = e.Data;
-				MessageEvent?.Invoke(this, s);
+				MessageEvent?.Invoke(this, e.Data);
 			}
 		}
 		public void SendTo(string msg) {

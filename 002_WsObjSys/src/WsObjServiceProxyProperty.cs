@@ -49,8 +49,6 @@ namespace WsObjSys
 
         private void GetValues(IConn conn, WSJsonPackage request)
         {
-            string guid = request.Guid;
-
             var type = sender.GetType();
             var pis = type.GetProperties();
             WSJsonGetAllPropertyValue propertyValues = new WSJsonGetAllPropertyValue();
@@ -63,7 +61,7 @@ namespace WsObjSys
 
             WSJsonPackage n = new WSJsonPackage()
             {
-                Guid = guid,
+                Guid = request.Guid,
                 Func = "GetValues",
                 Data = Newtonsoft.Json.JsonConvert.SerializeObject(propertyValues)
             };
@@ -74,16 +72,14 @@ namespace WsObjSys
         private void SetValue(IConn conn, WSJsonPackage request)
         {
             var propertyValue = Newtonsoft.Json.JsonConvert.DeserializeObject<WSJsonPropertyValue>(request.Data);
-            string propertyName = propertyValue.PropertyName;
-            string propertyValueStr = propertyValue.PropertyValue;
 
             var type = sender.GetType();
 
             try
             {
-                var pi = type.GetProperty(propertyName);
-                object tmpv = Newtonsoft.Json.JsonConvert.DeserializeObject(propertyValueStr, pi.PropertyType);
-                pi.SetValue(sender, tmpv);
+                var pi = type.GetProperty(propertyValue.PropertyName);
+                object value = Newtonsoft.Json.JsonConvert.DeserializeObject(propertyValue.PropertyValue, pi.PropertyType);
+                pi.SetValue(sender, value);
             }
             catch
             {

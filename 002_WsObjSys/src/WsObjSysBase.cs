@@ -137,10 +137,9 @@ namespace WsObjSys {
 			}
 		}
 		public async Task<WaitReponse> SendForReponse(IConn conn, WSJsonPackage wSJsonPackage, WsObj obj) {
-			WSJsonPackage request = wSJsonPackage;
-			if (string.IsNullOrEmpty(request.Guid))
-				request.Guid = Guid.NewGuid().ToString();
-			WaitReponse wr = new WaitReponse() { conn = conn, obj = obj, guid = request.Guid, tokenSource = new CancellationTokenSource() };
+			if (string.IsNullOrEmpty(wSJsonPackage.Guid))
+				wSJsonPackage.Guid = Guid.NewGuid().ToString();
+			WaitReponse wr = new WaitReponse() { conn = conn, obj = obj, guid = wSJsonPackage.Guid, tokenSource = new CancellationTokenSource() };
 			lock (waitReponses) {
 				waitReponses.Add(wr);
 			}
@@ -156,12 +155,11 @@ namespace WsObjSys {
 			return wr;
 		}
 		public void SendNoReponse(IConn conn, WSJsonPackage wSJsonPackage, WsObj obj) {
-			WSJsonPackage request = wSJsonPackage;
-			if (string.IsNullOrEmpty(request.Guid))
-				request.Guid = Guid.NewGuid().ToString();
-			if (string.IsNullOrEmpty(request.ObjName))
-				request.ObjName = obj.ObjName;
-			SendTo(conn, JsonConvert.SerializeObject(request));
+			if (string.IsNullOrEmpty(wSJsonPackage.Guid))
+				wSJsonPackage.Guid = Guid.NewGuid().ToString();
+			if (string.IsNullOrEmpty(wSJsonPackage.ObjName))
+				wSJsonPackage.ObjName = obj.ObjName;
+			SendTo(conn, JsonConvert.SerializeObject(wSJsonPackage));
 		}
 		protected abstract void SendTo(IConn conn, string msg);
 		protected void RaisePropertyChanged(PropertyChangedEventArgs eventArgs) {

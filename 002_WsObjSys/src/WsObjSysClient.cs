@@ -138,8 +138,7 @@ namespace WsObjSys
         {
             if (!e.IsText)
                 return;
-            var data = e.Data;
-            WSJsonPackage p = Newtonsoft.Json.JsonConvert.DeserializeObject<WSJsonPackage>(data);
+            WSJsonPackage p = Newtonsoft.Json.JsonConvert.DeserializeObject<WSJsonPackage>(e.Data);
             OnMessage(Conn, p);
         }
 
