@@ -26,17 +26,17 @@ namespace WsObjSys
             try
             {
                 var pi = type.GetProperty(e.PropertyName);
-                object v = pi.GetValue(sender);
+                object value = pi.GetValue(sender);
 
-                WSJsonPackage n = new WSJsonPackage()
+                WSJsonPackage package = new WSJsonPackage()
                 {
                     Func = "PropertyChanged",
-                    Data = Newtonsoft.Json.JsonConvert.SerializeObject(new WSJsonPropertyValue { PropertyName = e.PropertyName, PropertyValue = Newtonsoft.Json.JsonConvert.SerializeObject(v) })
+                    Data = Newtonsoft.Json.JsonConvert.SerializeObject(new WSJsonPropertyValue { PropertyName = e.PropertyName, PropertyValue = Newtonsoft.Json.JsonConvert.SerializeObject(value) })
                 };
                 List<IConn> conns = GetEventRegister("PropertyChanged");
                 foreach(var i in conns)
                 {
-                    CurrObjSys.SendNoReponse(i, n, this);
+                    CurrObjSys.SendNoReponse(i, package, this);
                 }
             }
             catch
@@ -55,18 +55,18 @@ namespace WsObjSys
             propertyValues.PropertyValues = new List<WSJsonPropertyValue>();
             foreach (var pi in pis)
             {
-                object v = pi.GetValue(sender);
-                propertyValues.PropertyValues.Add(new WSJsonPropertyValue { PropertyName = pi.Name, PropertyValue = Newtonsoft.Json.JsonConvert.SerializeObject(v) });
+                object value = pi.GetValue(sender);
+                propertyValues.PropertyValues.Add(new WSJsonPropertyValue { PropertyName = pi.Name, PropertyValue = Newtonsoft.Json.JsonConvert.SerializeObject(value) });
             }
 
-            WSJsonPackage n = new WSJsonPackage()
+            WSJsonPackage package = new WSJsonPackage()
             {
                 Guid = request.Guid,
                 Func = "GetValues",
                 Data = Newtonsoft.Json.JsonConvert.SerializeObject(propertyValues)
             };
 
-            CurrObjSys.SendNoReponse(conn, n, this);
+            CurrObjSys.SendNoReponse(conn, package, this);
         }
 
         private void SetValue(IConn conn, WSJsonPackage request)

@@ -63,13 +63,13 @@ namespace CopyAndRunConsole
                         if (dirInfo.Exists)
                         {
                             //删除exe文件
-                            var vs = dirInfo.GetFiles("*.exe");
+                            var files = dirInfo.GetFiles("*.exe");
                             // Only top-level exe and dll files are deleted. Other files, and
                             // subfolders other than x64 and x86, remain.
-                            foreach (var f in vs) File.Delete(f.FullName);
+                            foreach (var f in files) File.Delete(f.FullName);
                             //删除dll文件
-                            vs = dirInfo.GetFiles("*.dll");
-                            foreach (var f in vs) File.Delete(f.FullName);
+                            files = dirInfo.GetFiles("*.dll");
+                            foreach (var f in files) File.Delete(f.FullName);
                             //删除x64文件夹
                             var libsPath = Path.Combine(destDirName, "x64");
                             if (System.IO.Directory.Exists(libsPath)) System.IO.Directory.Delete(libsPath, true);
@@ -85,8 +85,8 @@ namespace CopyAndRunConsole
                         output.WriteLine("复制到 " + destDirName + " 内的全部 *.exe 与 *.dll");
 
                         //不复制资源文件
-                        var s = CopyExt.Copy(sourceDirName, destDirName, new[] { ".exe", ".dll" });
-                        if (!s)
+                        var copied = CopyExt.Copy(sourceDirName, destDirName, new[] { ".exe", ".dll" });
+                        if (!copied)
                         {
                             // A missing source folder returns false without setting CopyExt.Error.
                             error.WriteLine(CopyExt.Error == null ? "源文件夹不存在" : CopyExt.Error.ToString());
@@ -97,8 +97,8 @@ namespace CopyAndRunConsole
                         if (Directory.Exists(Path.Combine(sourceDirName, "x64")))
                         {
                             output.WriteLine("复制到 " + destDirName + "\\x64");
-                            s = CopyExt.Copy(Path.Combine(sourceDirName, "x64"), Path.Combine(destDirName, "x64"));
-                            if (!s)
+                            copied = CopyExt.Copy(Path.Combine(sourceDirName, "x64"), Path.Combine(destDirName, "x64"));
+                            if (!copied)
                             {
                                 error.WriteLine(CopyExt.Error.ToString());
                                 return;
@@ -107,8 +107,8 @@ namespace CopyAndRunConsole
                         if (Directory.Exists(Path.Combine(sourceDirName, "x86")))
                         {
                             output.WriteLine("复制到 " + destDirName + "\\x86");
-                            s = CopyExt.Copy(Path.Combine(sourceDirName, "x86"), Path.Combine(destDirName, "x86"));
-                            if (!s)
+                            copied = CopyExt.Copy(Path.Combine(sourceDirName, "x86"), Path.Combine(destDirName, "x86"));
+                            if (!copied)
                             {
                                 error.WriteLine(CopyExt.Error.ToString());
                                 return;
